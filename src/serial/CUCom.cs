@@ -17,7 +17,6 @@ serialPort1.DataBits = 8;
 serialPort1.StopBits = StopBits.One;
 serialPort1.Handshake = Handshake.None;
 serialPort1.ReadBufferSize = 2048;
-serialPort1.ReceivedBytesThreshold = 1;
 serialPort1.ReadTimeout = 2000;
 serialPort1.WriteTimeout = 2000;
 }
