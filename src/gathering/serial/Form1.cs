@@ -276,6 +276,48 @@ namespace serial
 
       }
 
+      // Обновление прибора: поиск, проверка версий, запись отмеченных частей
+      private void OnUpdate()
+      {
+         int pcb_ver = 0, ldr_ver = 0, sft_ver = 0;
+         byte ret;
+
+         listBox1.Items.Add( "Поиск прибора..." );
+         listBox1.Refresh();
+
+         if( UCom.UComConnect() != 0 )
+         {
+            listBox1.Items.Add( "Прибор не найден !" );
+            MessageBox.Show( "Прибор не найден !", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand );
+            return;
+         }
+
+         unsafe
+         {
+            ret = UCom.CmdGetDeviceInfo( &pcb_ver, &ldr_ver, &sft_ver );
+         }
+
+         listBox1.Items.Add( "Прибор S/N " + UCom.device_sn );
+         listBox1.Items.Add( "Версия платы: " + pcb_ver );
+         listBox1.Items.Add( "Версия загрузчика: " + ldr_ver );
+         listBox1.Items.Add( "Версия ПО: " + sft_ver );
+
+         if( ( ret != 0 ) || ( ! UpdateConfig.IsCompatiblePcb( pcb_ver ) ) || ( ! UpdateConfig.IsCompatibleLdr( ldr_ver ) ) )
+         {
+            listBox1.Items.Add( "Невозможно выполнить обновление !" );
+            UCom.UComDisconnect();
+            MessageBox.Show( "Невозможно выполнить обновление !", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand );
+            return;
+         }
+
+         if( checkBox1.Checked ) OnMcuFlashUpdate();
+         if( checkBox2.Checked ) OnDataFlashUpdate( 1 );
+         if( checkBox3.Checked ) OnDataFlashUpdate( 2 );
+         if( checkBox4.Checked ) OnDataFlashUpdate( 3 );
+
+         UCom.UComDisconnect();
+      }
+
       private void OnMcuFlashUpdate()
       {
          Boolean activate_flag = true;
