@@ -158,7 +158,7 @@ public class CAtE1Device : IDisposable
          Write( Frame( new byte[1] { 0 } ) );
 
          if( ReadFrame( 0 ) == null ) continue;
-         byte[] sync = Encoding.ASCII.GetBytes( sn.Substring( 0, 6 ) );
+         byte[] sync = Encoding.ASCII.GetBytes( sn );
          for( int i = 0; i < sync.Length; i++ )
             sync[i] = (byte)~sync[i];
          Log( "SYNC" );
