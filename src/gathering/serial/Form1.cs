@@ -376,11 +376,11 @@ namespace serial
             UpdateDataFlash.messenger.WriteLineHandler += new DWriteLineHandler( OnUpdateDataFlashTracer );
             UpdateDataFlash.messenger.mode = 2;
 
-            if( UpdateConfig.request_reset_adv_user_settings == activate_flag )
+            if( ( ret == 0 ) && ( UpdateConfig.request_reset_adv_user_settings == activate_flag ) )
             {
                ret = UpdateDataFlash.SetFlag1( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
             }
-            if( UpdateConfig.request_reset_user_settings == activate_flag )
+            if( ( ret == 0 ) && ( UpdateConfig.request_reset_user_settings == activate_flag ) )
             {
                ret = UpdateDataFlash.SetFlag2( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
             }
