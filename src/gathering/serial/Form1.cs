@@ -507,6 +507,8 @@ namespace serial
          else
             Debug.WriteLine( "File not present" );
 
+         if( pld_cfg == null ) return;
+
          // Activate
          Byte[] prog_cfg = new Byte[1];
          UCom.ExecCmd( CUCom.CUComCmdType.DATA_TX, 48, prog_cfg, 1 );
@@ -525,7 +527,7 @@ namespace serial
                block_sz = block_cnt;
 
             // Get block
-            Array.Copy( pld_cfg, buf_ptr, tx_data, 4, block_sz );
+            Array.Copy( pld_cfg, buf_ptr, tx_data, 0, block_sz );
 
             ret = UCom.CmdPldCfgWriteBlock( tx_data, block_sz );
             Debug.WriteLine( "Block write status=" + ret );
