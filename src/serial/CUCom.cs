@@ -324,11 +324,7 @@ return 1;
 if (messenger.mode >= 2)
 messenger.WriteLine("Found device with S/N = " + device_sn);
 
-byte[] syncBuf = new byte[100];
-if (messenger.mode >= 2) messenger.WriteLine("Execute function UComSyncTx");
-byte txres = UComFrameTx(syncBuf, 0);
-
-if (txres != 0)
+if (UComSyncTx() != 0)
 {
 try
 {
@@ -368,9 +364,7 @@ if (messenger.mode >= 2) messenger.WriteLine("Execute function UComDisconnect");
 if (is_connected == false)
 return 1;
 
-byte[] disconnectBuf = new byte[1];
-disconnectBuf[0] = (byte)0;
-byte res = ExecCmd(CUComCmdType.DATA_TX, 0xF0, disconnectBuf, 1);
+byte res = CmdUComDisconnect();
 
 try
 {

@@ -75,7 +75,7 @@ buf[1] = (byte)(_val >> 8);
 buf[2] = (byte)(_val >> 16);
 buf[3] = (byte)(_val >> 24);
 {
-byte res = UCom.ExecCmd(CUCom.CUComCmdType.DATA_TX, 0x20, new byte[1] { (byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset) }, 1);
+byte res = UCom.CmdMcuFlashEraseSector((byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset));
 if (res != 0)
 {
 if (messenger.mode >= 2) messenger.WriteLine("CmdMcuFlashEraseSector in MakeSpecialMark call is FAILED");

@@ -441,10 +441,7 @@ namespace serial
                else
                {
                   // Validation done, make special mark
-                  uint size = (uint)file_sz;
-                  if( UpdateDataFlash.messenger.mode >= 2 )
-                     UpdateDataFlash.messenger.WriteLine( "UpdateDFlash finish:" );
-                  if( UpdateDataFlash.MakeSpecialMark( size, _cfg_n ) == 0 )
+                  if( UpdateDataFlash.Finish( (uint)file_sz, _cfg_n ) == 0 )
                   {
                      listBox1.Items.Add( "Операция успешно завершена" );
                      return;
@@ -510,8 +507,7 @@ namespace serial
          if( pld_cfg == null ) return;
 
          // Activate
-         Byte[] prog_cfg = new Byte[1];
-         UCom.ExecCmd( CUCom.CUComCmdType.DATA_TX, 48, prog_cfg, 1 );
+         UCom.CmdPldCfgStart();
 
          block_sz = 256;
 
@@ -541,9 +537,10 @@ namespace serial
          while( ( block_cnt != 0 ) && ( er_flag == false ) );
 
          // Get answer
-         Byte[] prog_cfg_ans = new Byte[1];
-         UCom.ExecCmd( CUCom.CUComCmdType.DATA_RX, 50, prog_cfg_ans, 1 );
-         ans = prog_cfg_ans[0];
+         unsafe
+         {
+            UCom.CmdPldCfgStatus( &ans );
+         }
          Debug.WriteLine( "Configuration status=" + ans );
       }
 
