@@ -396,8 +396,7 @@ return 1;
 byte[] codeBuf = new byte[100];
 cmd_code = _code;
 codeBuf[0] = _code;
-byte txres = UComFrameTx(codeBuf, 1);
-if (txres != 0)
+if (UComFrameTx(codeBuf, 1) != 0)
 {
 return 1;
 }
@@ -558,8 +557,7 @@ return res;
 public byte CmdPldCfgStart()
 {
 byte[] data = new byte[1];
-byte res = ExecCmd(CUComCmdType.DATA_TX, 0x30, data, 1);
-return res;
+return ExecCmd(CUComCmdType.DATA_TX, 0x30, data, 1);
 }
 
 public byte CmdPldCfgWriteBlock(byte[] _data, int _data_size)
@@ -573,9 +571,7 @@ data[3] = (byte)(_data_size >> 24);
 
 Array.Copy(_data, 0, data, 4, _data_size);
 
-byte res = ExecCmd(CUComCmdType.DATA_TX, 0x31, data, 256 + 4);
-
-return res;
+return ExecCmd(CUComCmdType.DATA_TX, 0x31, data, 256 + 4);
 }
 
 unsafe public byte CmdPldCfgStatus(byte* _config_status)
@@ -591,32 +587,9 @@ unsafe public byte CmdGetDeviceInfo(int* _pcb_ver, int* _ldr_ver, int* _sft_ver)
 byte[] data = new byte[3 * 4];
 byte res = ExecCmd(CUComCmdType.DATA_RX, 0x02, data, 3 * 4);
 
-int val3 = data[3];
-val3 <<= 8;
-*_pcb_ver = val3;
-int val2 = (data[2] + val3) << 8;
-*_pcb_ver = val2;
-int val1 = (data[1] + val2) << 8;
-*_pcb_ver = val1;
-*_pcb_ver = data[0] + val1;
-
-int val7 = data[7];
-val7 <<= 8;
-*_ldr_ver = val7;
-int val6 = (data[6] + val7) << 8;
-*_ldr_ver = val6;
-int val5 = (data[5] + val6) << 8;
-*_ldr_ver = val5;
-*_ldr_ver = data[4] + val5;
-
-int val11 = data[11];
-val11 <<= 8;
-*_sft_ver = val11;
-int val10 = (data[10] + val11) << 8;
-*_sft_ver = val10;
-int val9 = (data[9] + val10) << 8;
-*_sft_ver = val9;
-*_sft_ver = data[8] + val9;
+*_pcb_ver = data[0] + (data[1] << 8) + (data[2] << 16) + (data[3] << 24);
+*_ldr_ver = data[4] + (data[5] << 8) + (data[6] << 16) + (data[7] << 24);
+*_sft_ver = data[8] + (data[9] << 8) + (data[10] << 16) + (data[11] << 24);
 
 return res;
 }
@@ -624,18 +597,16 @@ return res;
 public byte CmdUComDisconnect()
 {
 byte[] data = new byte[1];
-data[0] = (byte)0;
-byte res = ExecCmd(CUComCmdType.DATA_TX, 0xF0, data, 1);
-return res;
+data[0] = 0;
+return ExecCmd(CUComCmdType.DATA_TX, 0xF0, data, 1);
 }
 
 
 public byte CmdUComExit()
 {
 byte[] data = new byte[1];
-data[0] = (byte)0;
-byte res = ExecCmd(CUComCmdType.DATA_TX, 0xF1, data, 1);
-return res;
+data[0] = 0;
+return ExecCmd(CUComCmdType.DATA_TX, 0xF1, data, 1);
 }
 
 public bool is_connected = false;

@@ -74,22 +74,16 @@ buf[0] = (byte)(_val);
 buf[1] = (byte)(_val >> 8);
 buf[2] = (byte)(_val >> 16);
 buf[3] = (byte)(_val >> 24);
-{
-byte res = UCom.CmdMcuFlashEraseSector((byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset));
-if (res != 0)
+if (UCom.CmdMcuFlashEraseSector((byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset)) != 0)
 {
 if (messenger.mode >= 2) messenger.WriteLine("CmdMcuFlashEraseSector in MakeSpecialMark call is FAILED");
 return 1;
 }
-}
 
-{
-byte res = UCom.CmdMcuFlashWrite((byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset), default_mcu_flash_special_block_offset, buf, 0, 4);
-if (res != 0)
+if (UCom.CmdMcuFlashWrite((byte)McuFlashAddrToSector(default_mcu_flash_special_block_offset), default_mcu_flash_special_block_offset, buf, 0, 4) != 0)
 {
 if (messenger.mode >= 2) messenger.WriteLine("CmdMcuFlashWrite in MakeSpecialMark call is FAILED");
 return 1;
-}
 }
 
 return 0;

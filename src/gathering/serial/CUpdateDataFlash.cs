@@ -52,13 +52,11 @@ public class CUpdateDataFlash
 
    public byte Start( byte[] _data, int _size, byte _block )
    {
-      CMessenger msg = messenger;
-
       // Trace to debug
       ///////////////////////////////////////////////////
-      if( msg.mode >= 2 )
+      if( messenger.mode >= 2 )
       {
-         msg.WriteLine( "Execute function Start" );
+         messenger.WriteLine( "Execute function Start" );
       }
       ///////////////////////////////////////////////////
 
