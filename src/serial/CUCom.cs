@@ -450,13 +450,13 @@ private byte UComCmdWithDataRx(byte[] _data, int _size)
 {
 if (messenger.mode >= 3) messenger.WriteLine("Execute function UComCmdWithDataRx");
 
-byte[] sizeBuf = new byte[10];
+byte[] cmdBuf = new byte[10];
 
-if (UComFrameRx(sizeBuf, 1) != 0)
+if (UComFrameRx(cmdBuf, 1) != 0)
 {
 return 1;
 }
-if (sizeBuf[0] != (byte)~cmd_code)
+if (cmdBuf[0] != (byte)~cmd_code)
 return 1;
 
 if (UComFrameRx(_data, _size) != 0)
@@ -464,8 +464,8 @@ if (UComFrameRx(_data, _size) != 0)
 return 1;
 }
 
-sizeBuf[0] = 0;
-if (UComFrameTx(sizeBuf, 1) != 0)
+cmdBuf[0] = 0;
+if (UComFrameTx(cmdBuf, 1) != 0)
 {
 return 1;
 }

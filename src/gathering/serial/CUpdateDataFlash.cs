@@ -97,7 +97,7 @@ public class CUpdateDataFlash
 
    public byte Step()
    {
-      int x,i;
+      int cur_block_size,i;
 
       // Trace to debug
       ///////////////////////////////////////////////////
@@ -111,38 +111,38 @@ public class CUpdateDataFlash
       if( steps_remains == 0 ) return 1;
 
       if( bytes_remains < default_block_size )
-         x = bytes_remains;
+         cur_block_size = bytes_remains;
       else
-         x = default_block_size;
+         cur_block_size = default_block_size;
 
       if( data == null ) return 1;
 
       if( messenger.mode >= 2 )
       {
-         messenger.WriteLine( "Write " + x + " bytes, " +
+         messenger.WriteLine( "Write " + cur_block_size + " bytes, " +
                               "addr=0x" + flash_addr.ToString( "X8" )
                             );
       }
 
-      if( UCom.CmdDFlashWrite( flash_addr, data, buf_addr, x ) != 0 )
+      if( UCom.CmdDFlashWrite( flash_addr, data, buf_addr, cur_block_size ) != 0 )
          return 1;
 
-      if( UCom.CmdDFlashReadInit( flash_addr, x ) != 0 )
+      if( UCom.CmdDFlashReadInit( flash_addr, cur_block_size ) != 0 )
       {
          if( messenger.mode >= 2 )
             messenger.WriteLine( "Prepare for read failed" );
          return 1;
       }
-      byte[] show = new byte[x];
-      if( UCom.CmdDFlashRead( show, x ) != 0 )
+      byte[] data_buf = new byte[cur_block_size];
+      if( UCom.CmdDFlashRead( data_buf, cur_block_size ) != 0 )
       {
          if( messenger.mode >= 2 )
             messenger.WriteLine( "Read failed" );
          return 1;
       }
-      for( i = 0; i != x; i++ )
+      for( i = 0; i != cur_block_size; i++ )
       {
-         if( show[i] != data[buf_addr+i] )
+         if( data_buf[i] != data[buf_addr+i] )
          {
             if( messenger.mode >= 2 )
                messenger.WriteLine( "Сheck error" );
@@ -151,9 +151,9 @@ public class CUpdateDataFlash
       }
 
       steps_remains = steps_remains - 1;
-      bytes_remains = bytes_remains - x;
-      flash_addr = flash_addr + x;
-      buf_addr = buf_addr + x;
+      bytes_remains = bytes_remains - cur_block_size;
+      flash_addr = flash_addr + cur_block_size;
+      buf_addr = buf_addr + cur_block_size;
 
       return 0;
    }

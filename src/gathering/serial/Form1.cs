@@ -30,7 +30,7 @@ namespace serial
 
 		public Form1()
 		{
-         Boolean error_flag = false;
+         Boolean init_done = false;
 
          try
          {
@@ -56,11 +56,11 @@ namespace serial
             // Print welcome message
             PrintWelcomeMessage();
 
-            error_flag = true;
+            init_done = true;
          }
          finally
          {
-            if( ! error_flag ) base.Dispose( true );
+            if( ! init_done ) base.Dispose( true );
          }
 		}
 
@@ -461,7 +461,7 @@ namespace serial
          FileStream fs;
          int file_length = 0;
          Byte[] pld_cfg = null;
-         int block_cnt;
+         int bytes_remains;
          int i;
          Byte ret;
          Byte ans;
@@ -514,13 +514,13 @@ namespace serial
          // Start transfer cgf
          Byte[] tx_data = new Byte[512];
 
-         block_cnt = file_length;
+         bytes_remains = file_length;
          buf_ptr = 0;
          er_flag = false;
          do
          {
-            if( block_cnt < block_sz )
-               block_sz = block_cnt;
+            if( bytes_remains < block_sz )
+               block_sz = bytes_remains;
 
             // Get block
             Array.Copy( pld_cfg, buf_ptr, tx_data, 0, block_sz );
@@ -532,9 +532,9 @@ namespace serial
             buf_ptr = buf_ptr + block_sz;
 
             // Decrease remaining bytes count
-            block_cnt = block_cnt - block_sz;
+            bytes_remains = bytes_remains - block_sz;
          }
-         while( ( block_cnt != 0 ) && ( er_flag == false ) );
+         while( ( bytes_remains != 0 ) && ( er_flag == false ) );
 
          // Get answer
          unsafe
